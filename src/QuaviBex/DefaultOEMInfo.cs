@@ -1,4 +1,5 @@
 using QuaviBexLicenseForm;
+using Resources = QuaviBexLicenseForm.Resources;
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -8,7 +9,7 @@ namespace QuaviBex
 {
     public class DefaultOEMInfo : IOEMInfo
     {
-        public static string DefaultLicenseServiceAddress { get { return "https://license-service.example"; } }
+        public static string DefaultLicenseServiceAddress { get { return Environment.GetEnvironmentVariable("LICENSE_SERVICE_ADDRESS") ?? "https://license-service.example"; } }
         public bool IsDemo
         {
             get {return false; }

@@ -1,0 +1,12 @@
+using System.Windows.Forms;
+
+namespace ZalleLor
+{
+    public partial class frmAddVoucher : Form
+    {
+        public frmAddVoucher()
+        {
+            InitializeComponent();
+        }
+    }
+}
