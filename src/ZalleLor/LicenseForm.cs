@@ -53,7 +53,7 @@ namespace ZalleLor
 		{
 			public bool Equals(ProductLicenseSelection x, ProductLicenseSelection y)
 			{
-				return x.LicenseGUID.Equals(y.LicenseGUID);
+				return x.LicenseGUID.Equals(y.LicenseGUID) && x.LicenseTemplateName == y.LicenseTemplateName;
 			}
 
 			public int GetHashCode(ProductLicenseSelection obj)
@@ -61,7 +61,7 @@ namespace ZalleLor
 				return obj.LicenseGUID.GetHashCode();
 			}
 		}
-		string m_LicensesListOwner = "";
+		string m_LicensesListOwner = null;
 		private static LicenseForm s_instance;
 		ProductLicenseSelection m_nextSelection;
 		bool m_UpdatingLicenseCombo = false;
@@ -337,6 +337,7 @@ namespace ZalleLor
 								m_ComboboxProducts.Add(lic);
 							}
 							combobindSource.ResumeBinding();
+							combobindSource.ResetBindings(false);
 						};
 						comboBoxLicenseType.BeginInvoke(mi);
 					}
