@@ -169,7 +169,7 @@ namespace QuaviBex
             {
                 if (response.IsFaulted)
                 {
-                    response.Result.Content.ReadAsStringAsync();
+                    analyseException(response.Exception);
                 }
                 else
                 {
@@ -229,7 +229,7 @@ namespace QuaviBex
                 string errorMsg = "";
                 if (response.IsFaulted)
                 {
-                    response.Result.Content.ReadAsStringAsync();
+                    analyseException(response.Exception);
                 }
                 else
                 {
