@@ -12,12 +12,11 @@ namespace LicenseFrontEnd.Tests
     [Collection("service")]
     public class OemConfigTests
     {
-        readonly LicenseServiceFixture m_fixture;
         readonly string m_licensePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "license.xml");
 
+        /// <param name="fixture">the stand-in service that DefaultOEMInfo points at</param>
         public OemConfigTests(LicenseServiceFixture fixture)
         {
-            m_fixture = fixture;
             NewProgramRun();
         }
 
