@@ -26,19 +26,12 @@ Console.WriteLine("License service stand-in listening on " + listener.Prefixes.F
 while (true)
 {
     var context = listener.GetContext();
-    try
-    {
-        var (status, body) = Answer(context.Request);
-        var bytes = Encoding.UTF8.GetBytes(body);
-        context.Response.StatusCode = status;
-        context.Response.ContentType = "application/json; charset=utf-8";
-        context.Response.OutputStream.Write(bytes);
-        context.Response.Close();
-    }
-    catch (Exception ex) when (ex is ObjectDisposedException || ex is HttpListenerException)
-    {
-        // the listener has answered a malformed request itself
-    }
+    var (status, body) = Answer(context.Request);
+    var bytes = Encoding.UTF8.GetBytes(body);
+    context.Response.StatusCode = status;
+    context.Response.ContentType = "application/json; charset=utf-8";
+    context.Response.OutputStream.Write(bytes);
+    context.Response.Close();
 }
 
 (int, string) Answer(HttpListenerRequest request)
