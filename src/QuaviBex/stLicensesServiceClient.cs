@@ -262,8 +262,10 @@ namespace QuaviBex
 
                     if (m_LastError == "Invalid Product Name!" && m_productName.EndsWith(" Render", StringComparison.InvariantCultureIgnoreCase))
                     {
+                        var oldProductName = m_productName;
                         m_productName += " V2";
-                        InvokePostMethod<T>(url, postData, is_webservice_call);
+                        m_LastError = "";
+                        retObject = InvokePostMethod<T>(url.Replace("productName=" + oldProductName, "productName=" + m_productName), postData, is_webservice_call);
                     }
 
                 }
@@ -489,6 +491,7 @@ namespace QuaviBex
             m_LoggedIn = false;
             m_username = "";
             m_password = "";
+            m_client.DefaultRequestHeaders.Authorization = null;
         }
 
         public Encryption.TripleEncryptedBuffer<stProductLicense> GetApplicationLicense()

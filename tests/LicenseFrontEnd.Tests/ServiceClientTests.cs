@@ -44,6 +44,7 @@ namespace LicenseFrontEnd.Tests
 
                 client.LogOut();
                 Assert.False(client.IsLoggedIn());
+                Assert.False(client.IsLoggedIn(true));
                 Assert.Equal("", client.Username);
             }
         }
@@ -74,13 +75,13 @@ namespace LicenseFrontEnd.Tests
         }
 
         [Fact]
-        public void InvalidProductName_LaterCallsUseV2()
+        public void InvalidProductName_RetriesWithV2()
         {
             using (var client = m_fixture.NewClient(productName: "Atelier Render"))
             {
                 client.Login(LicenseServiceFixture.Email, LicenseServiceFixture.Password);
-                Assert.Null(client.GetFreeUserLicenses());
-                Assert.Equal("Invalid Product Name!", client.LastError);
+                Assert.Equal("Atelier Render Standard", client.GetFreeUserLicenses().Single().LicenseTemplateName);
+                Assert.Equal("", client.LastError);
                 Assert.Equal("Atelier Render Standard", client.GetFreeUserLicenses().Single().LicenseTemplateName);
             }
         }
