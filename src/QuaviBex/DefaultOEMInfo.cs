@@ -16,8 +16,8 @@ namespace QuaviBex
         }
 
 
-        Font s_SplashFont = new Font("Sans", 10);
-        Pen s_SplashPen = new Pen(Color.Black, 2);
+        Font m_SplashFont = new Font("Sans", 10);
+        Pen m_SplashPen = new Pen(Color.Black, 2);
         Bitmap m_DefaultImage;
         Bitmap m_DefaultBump;
         Bitmap m_DefaultNormal;
@@ -37,8 +37,8 @@ namespace QuaviBex
         public string WatermarkText { get { return Resources.defaultOemInfo.demoWatermarkString; } }
         public Bitmap SplashScreenBG { get { return Resources.defaultOemInfo.logo; } }
         public Brush SplashScreenBrush { get { return Brushes.Black; } }
-        public Pen SplashScreenPen { get { return s_SplashPen; } }
-        public Font SplashScreenFont { get { return s_SplashFont; } }
+        public Pen SplashScreenPen { get { return m_SplashPen; } }
+        public Font SplashScreenFont { get { return m_SplashFont; } }
         public string Licensor { get { return Resources.defaultOemInfo.Licensor; } }  
         public int SplashScreenTextVerticalOffset
         {
